@@ -242,7 +242,7 @@ namespace CEActMerge
                 Path.GetFileName(prevDoc.Media.FirstOrDefault().FileName), processId, ProgressTypes.Status));
 
             // A null here means the target has no extraction results, and the source's results are
-            // taken over as they are.
+            // taken over, their media indexes raised like those merged field by field.
             var prevField = prevDoc.ExtractionResults?.Results;
 
             // This is read before the media are appended, because the source's media indexes move
@@ -252,6 +252,8 @@ namespace CEActMerge
 
             if (currDoc.ExtractionResults != null)
             {
+                currDoc.ExtractionResults.Results.ForEach(f => f.Alternatives.ForEach(p => p.MediaIndex += mediaIndexOffset));
+
                 if (prevField == null)
                     prevDoc.ExtractionResults = currDoc.ExtractionResults;
                 else
@@ -260,8 +262,6 @@ namespace CEActMerge
                         // The first field with the same name collects the alternatives; an
                         // unmatched field is moved over as it stands.
                         var existingField = prevField.FirstOrDefault(p => p.ExtractionField.Name.Equals(field.ExtractionField.Name));
-
-                        field.Alternatives.ForEach(p => p.MediaIndex += mediaIndexOffset);
 
                         if (existingField != null)
                             existingField.Alternatives.AddRange(field.Alternatives);

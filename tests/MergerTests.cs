@@ -128,6 +128,12 @@ namespace CEActMerge.Tests
             Assert.Equal(new[] { "I=y", "J=x;z", "N=n" }, target.ImportFields.Select(f => f.Name + "=" + f.Value));
             Assert.Equal(new[] { "F:0,2", "G:2" }, target.ExtractionResults.Results.Select(f => f.ExtractionField.Name + ":" + string.Join(",", f.Alternatives.Select(a => a.MediaIndex))));
 
+            // A target without extraction results takes the source's, still moved past its media.
+            var bare = Doc("T", "t1");
+            var withResults = Doc("T", "s1");
+            withResults.ExtractionResults = Results(("F", 0));
+            Run(Process(bare, withResults), Settings(MergeTypes.MergeToFirst));
+            Assert.Equal(1, bare.ExtractionResults.Results.Single().Alternatives.Single().MediaIndex);
         }
 
         internal static ExtractionResults Results(params (string Name, int MediaIndex)[] fields)
