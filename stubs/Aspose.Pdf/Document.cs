@@ -19,21 +19,24 @@ namespace Aspose.Pdf
         public Document(string fileName)
         {
             this.fileName = fileName;
-            Pages = new PageCollection(this, PdfReader.Open(fileName, PdfDocumentOpenMode.Modify));
+            PdfDocument = PdfReader.Open(fileName, PdfDocumentOpenMode.Modify);
+            Pages = new PageCollection(this);
         }
 
         public PageCollection Pages { get; }
 
         public void Save(string fileName)
         {
-            Pages.PdfDocument.Save(fileName);
+            PdfDocument.Save(fileName);
         }
 
         public void Dispose()
         {
-            Pages.PdfDocument.Dispose();
+            PdfDocument.Dispose();
             importDocument?.Dispose();
         }
+
+        internal PdfDocument PdfDocument { get; }
 
         internal PdfDocument ImportDocument
         {
@@ -48,17 +51,14 @@ namespace Aspose.Pdf
     {
         private readonly Document owner;
 
-        internal PageCollection(Document owner, PdfDocument pdfDocument)
+        internal PageCollection(Document owner)
         {
             this.owner = owner;
-            PdfDocument = pdfDocument;
         }
-
-        internal PdfDocument PdfDocument { get; }
 
         public int Count
         {
-            get { return PdfDocument.PageCount; }
+            get { return owner.PdfDocument.PageCount; }
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace Aspose.Pdf
         public void Add(PageCollection pages)
         {
             foreach (PdfPage page in pages.owner.ImportDocument.Pages)
-                PdfDocument.AddPage(page);
+                owner.PdfDocument.AddPage(page);
         }
     }
 }
