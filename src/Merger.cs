@@ -114,9 +114,9 @@ namespace CEActMerge
                             prevRootParent3 = currDoc.Parent;
                         }
 
-                        // With no documents the loop never runs; only a null target reaches this
-                        // check.
-                        if (mergeToDoc3 == null)
+                        // Only the target, the first document (of its parent with RestrictToParent),
+                        // reaches this check.
+                        if (currDoc == mergeToDoc3)
                         {
                             if (currDoc.DocumentTypes.Any(x => x.Id.Equals(new Guid("11111111-1111-1111-1111-111111111111"))))
                                 throw new Exception("First document in the collection cannot be unclassified");
@@ -341,13 +341,12 @@ namespace CEActMerge
             var files = wfd.Media;
 
             // The base name carries a counter: "_m0003.pdf" becomes "_m0004.pdf", and a name
-            // without one gets "_m0000.pdf". The counted branch works on a lowercased copy of the
-            // name.
+            // without one gets "_m0000.pdf".
             var currVersion = Regex.Match(files[0].FileName, @"(?<=_m)(\d+)(?=.pdf)");
             Medium media = null;
 
             if (currVersion != null && currVersion.Length > 0)
-                media = new Medium(files[0].FileName.ToLower().Replace("_m" + currVersion + ".pdf", "_m" + (Int32.Parse(currVersion.Value) + 1).ToString("D4") + ".pdf"));
+                media = new Medium(files[0].FileName.Replace("_m" + currVersion + ".pdf", "_m" + (Int32.Parse(currVersion.Value) + 1).ToString("D4") + ".pdf"));
             else
                 media = new Medium(files[0].FileName.Replace(Path.GetFileName(files[0].FileName), Path.GetFileNameWithoutExtension(files[0].FileName) + "_m0000.pdf"));
 
@@ -374,58 +373,63 @@ namespace CEActMerge
 
             progress.Report(new ProgressMessage("Merging media to " + Path.GetFileName(media.FileName), processId, ProgressTypes.Status));
 
-            using (Document orgFile = new Document(files[0].FileName))
+            try
             {
-                // This offset is the running page count of the files joined so far, used to shift
-                // validation pages and OCR indexes of each appended file.
-                int pageOffset = orgFile.Pages.Count;
-
-                files[0].PageCount = orgFile.Pages.Count;
-                media.PageCount = orgFile.Pages.Count;
-
-                for (int i = 1; i < files.Count; i++)
+                using (Document orgFile = new Document(files[0].FileName))
                 {
-                    progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(files[i].FileName), processId, ProgressTypes.Status));
+                    // This offset is the running page count of the files joined so far, used to shift
+                    // validation pages and OCR indexes of each appended file.
+                    int pageOffset = orgFile.Pages.Count;
 
-                    var curDoc = new Document(files[i].FileName);
-                    files[i].PageCount = curDoc.Pages.Count;
-                    docs.Add(curDoc);
+                    files[0].PageCount = orgFile.Pages.Count;
+                    media.PageCount = orgFile.Pages.Count;
 
-                    files[i].ValidationPages.ForEach(p => p.Index += pageOffset);
-                    media.ValidationPages.AddRange(files[i].ValidationPages);
-
-                    foreach (var res in files[i].OcrResults)
+                    for (int i = 1; i < files.Count; i++)
                     {
-                        var baseOcr = media.OcrResults.FirstOrDefault(p => p.ProfileId.Equals(res.ProfileId));
-                        if (baseOcr != null)
+                        progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(files[i].FileName), processId, ProgressTypes.Status));
+
+                        var curDoc = new Document(files[i].FileName);
+                        files[i].PageCount = curDoc.Pages.Count;
+                        docs.Add(curDoc);
+
+                        files[i].ValidationPages.ForEach(p => p.Index += pageOffset);
+                        media.ValidationPages.AddRange(files[i].ValidationPages);
+
+                        foreach (var res in files[i].OcrResults)
                         {
-                            res.UpdatePageIndices(pageOffset);
-                            baseOcr.Pages.AddRange(res.Pages);
+                            var baseOcr = media.OcrResults.FirstOrDefault(p => p.ProfileId.Equals(res.ProfileId));
+                            if (baseOcr != null)
+                            {
+                                res.UpdatePageIndices(pageOffset);
+                                baseOcr.Pages.AddRange(res.Pages);
+                            }
+                            else
+                            {
+                                res.UpdatePageIndices(pageOffset);
+                                media.OcrResults.Add(res);
+                            }
                         }
-                        else
-                        {
-                            res.UpdatePageIndices(pageOffset);
-                            media.OcrResults.Add(res);
-                        }
+
+                        pageOffset += curDoc.Pages.Count;
+
+                        // Appending happens after the indexes are shifted, since pageOffset must still
+                        // hold the count from before this file.
+                        orgFile.Pages.Add(curDoc.Pages);
                     }
 
-                    pageOffset += curDoc.Pages.Count;
+                    media.PageCount = orgFile.Pages.Count;
 
-                    // Appending happens after the indexes are shifted, since pageOffset must still
-                    // hold the count from before this file.
-                    orgFile.Pages.Add(curDoc.Pages);
+                    progress.Report(new ProgressMessage("Saving merged file", processId, ProgressTypes.Status));
+
+                    orgFile.Save(media.FileName);
                 }
-
-                media.PageCount = orgFile.Pages.Count;
-
-                progress.Report(new ProgressMessage("Saving merged file", processId, ProgressTypes.Status));
-
-                orgFile.Save(media.FileName);
             }
-
-            // Appended source documents are kept open until the save is done and are disposed only
-            // after it.
-            docs.ForEach(p => p.Dispose());
+            finally
+            {
+                // Appended source documents are kept open until the save is done and are disposed only
+                // after it, or when opening, appending or saving fails.
+                docs.ForEach(p => p.Dispose());
+            }
 
             // Only files with "_" in the name are deleted, and never ones marked "_dup".
             foreach (var file in files)

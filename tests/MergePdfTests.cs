@@ -12,8 +12,8 @@ namespace CEActMerge.Tests
 {
     public class MergePdfTests : IDisposable
     {
-        // The counter branch of MergePdf lowercases the whole name, so the folder is lower case.
-        private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ceactmerge-" + Guid.NewGuid().ToString("n"))).FullName;
+        // The folder name has capitals, which the counted name must keep.
+        private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "CEActMerge-" + Guid.NewGuid().ToString("n"))).FullName;
 
         public void Dispose()
         {
