@@ -55,12 +55,12 @@ namespace CEActMerge
                     // The target starts as the first document, which must carry the configured
                     // type; each later document of that type becomes the new target for those
                     // after it.
-                    WorkflowDocument mergeToDoc1 = null;
+                    WorkflowDocument mergeToSpecificDoc = null;
                     foreach (var currDoc in docProcess.CurrentExportDocuments)
                     {
-                        if (mergeToDoc1 == null)
+                        if (mergeToSpecificDoc == null)
                         {
-                            mergeToDoc1 = currDoc;
+                            mergeToSpecificDoc = currDoc;
                             // Type names are compared case-insensitively here and in every other
                             // mode.
                             if (!currDoc.DocumentTypes.Any(q => q.Name.Equals(settings.DocumentTypeName, StringComparison.InvariantCultureIgnoreCase)))
@@ -70,9 +70,9 @@ namespace CEActMerge
                         // A document carrying the configured type among several types is treated
                         // as a target, not merged.
                         if (!currDoc.DocumentTypes.Any(x => x.Name.Equals(settings.DocumentTypeName, StringComparison.InvariantCultureIgnoreCase)))
-                            MergeToPrevious(currDoc, mergeToDoc1, settings, docProcess.Attachments);
+                            MergeToPrevious(currDoc, mergeToSpecificDoc, settings, docProcess.Attachments);
                         else
-                            mergeToDoc1 = currDoc;
+                            mergeToSpecificDoc = currDoc;
                     }
                     break;
 
@@ -80,12 +80,12 @@ namespace CEActMerge
                 case MergeTypes.MergeTypeToPrevious:
                     // The first document must be neither the configured type nor the type with the
                     // all-ones id, because nothing comes before it to take it.
-                    WorkflowDocument mergeToDoc2 = null;
+                    WorkflowDocument mergeToPreviousDoc = null;
                     foreach (var currDoc in docProcess.CurrentExportDocuments)
                     {
-                        if (mergeToDoc2 == null)
+                        if (mergeToPreviousDoc == null)
                         {
-                            mergeToDoc2 = currDoc;
+                            mergeToPreviousDoc = currDoc;
                             if (currDoc.DocumentTypes.Any(x => x.Name.Equals(settings.DocumentTypeName, StringComparison.InvariantCultureIgnoreCase) || x.Id.Equals(new Guid("11111111-1111-1111-1111-111111111111"))))
                                 throw new Exception("First document in the collection must be of a type other then: " + settings.DocumentTypeName);
                         }
@@ -93,9 +93,9 @@ namespace CEActMerge
                         // Documents of the configured type join the most recent document that is
                         // not of that type.
                         if (currDoc.DocumentTypes.Any(x => x.Name.Equals(settings.DocumentTypeName, StringComparison.InvariantCultureIgnoreCase)))
-                            MergeToPrevious(currDoc, mergeToDoc2, settings, docProcess.Attachments);
+                            MergeToPrevious(currDoc, mergeToPreviousDoc, settings, docProcess.Attachments);
                         else
-                            mergeToDoc2 = currDoc;
+                            mergeToPreviousDoc = currDoc;
                     }
                     break;
 
@@ -103,20 +103,20 @@ namespace CEActMerge
                 case MergeTypes.MergeToFirst:
                     // With RestrictToParent, the target resets to the first document of each new
                     // parent, so merging stays inside one slice.
-                    var mergeToDoc3 = docProcess.CurrentExportDocuments.FirstOrDefault();
-                    var prevRootParent3 = (WorkflowDocument)null;
+                    var mergeToFirstDoc = docProcess.CurrentExportDocuments.FirstOrDefault();
+                    var prevParent = (WorkflowDocument)null;
                     foreach (var currDoc in docProcess.CurrentExportDocuments)
                     {
                         //If we want to restrict merging within document slices
-                        if (settings.RestrictToParent && prevRootParent3 != currDoc.Parent)
+                        if (settings.RestrictToParent && prevParent != currDoc.Parent)
                         {
-                            mergeToDoc3 = currDoc;
-                            prevRootParent3 = currDoc.Parent;
+                            mergeToFirstDoc = currDoc;
+                            prevParent = currDoc.Parent;
                         }
 
                         // Only the target, the first document (of its parent with RestrictToParent),
                         // reaches this check.
-                        if (currDoc == mergeToDoc3)
+                        if (currDoc == mergeToFirstDoc)
                         {
                             if (currDoc.DocumentTypes.Any(x => x.Id.Equals(new Guid("11111111-1111-1111-1111-111111111111"))))
                                 throw new Exception("First document in the collection cannot be unclassified");
@@ -124,8 +124,8 @@ namespace CEActMerge
 
                         // A document never merges into itself, so the target itself is never
                         // removed from the collection.
-                        if (currDoc != mergeToDoc3)
-                            MergeToPrevious(currDoc, mergeToDoc3, settings, docProcess.Attachments);
+                        if (currDoc != mergeToFirstDoc)
+                            MergeToPrevious(currDoc, mergeToFirstDoc, settings, docProcess.Attachments);
                     }
                     break;
 
