@@ -23,7 +23,7 @@ namespace CEActMerge
         /// Progress messages, the process id and the cancellation token are fixed at construction
         /// and shared by every merge this instance performs.
         /// </summary>
-        private IProgress<CECommon.Structures.ProgressMessage> progress = progress;
+        private IProgress<ProgressMessage> progress = progress;
         private int processId = processId;
         private CancellationToken ct = ct;
 
@@ -104,7 +104,7 @@ namespace CEActMerge
                     // With RestrictToParent, the target resets to the first document of each new
                     // parent, so merging stays inside one slice.
                     var mergeToFirstDoc = docProcess.CurrentExportDocuments.FirstOrDefault();
-                    var prevParent = (WorkflowDocument)null;
+                    WorkflowDocument prevParent = null;
                     foreach (var currDoc in docProcess.CurrentExportDocuments)
                     {
                         //If we want to restrict merging within document slices
@@ -304,7 +304,7 @@ namespace CEActMerge
             // After the source is detached, every ancestor left with no children is removed in
             // turn. If the climb reaches a childless root, that root is taken out of the
             // collection.
-            var root = (WorkflowDocument)null;
+            WorkflowDocument root = null;
             var parent = currDoc.Parent;
             if (parent != null)
             {
